@@ -3,6 +3,7 @@ using System.Diagnostics.Eventing.Reader;
 
 // Logging library
 using Citrix.Diagnostics;
+using Trace = Citrix.Diagnostics.Trace;
 using System.ComponentModel;
 
 namespace ISessionMetrics

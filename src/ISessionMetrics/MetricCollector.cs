@@ -376,7 +376,7 @@ namespace ISessionMetrics
                         // gets written to the log.
                         string logTimeCreate = logTimeCreateObj.Value.ToUniversalTime().ToString(Constants.datePattern, Constants.ci);
                         Cdf.Trace.TraceMsg("ISessionMetrics: logTimeCreate is equal to {0}", logTimeCreate);
-                        DateTime dateObj = DateTime.ParseExact(logTimeCreate, Constants.datePattern, null, DateTimeStyles.None);
+                        DateTime dateObj = DateTime.ParseExact(logTimeCreate, Constants.datePattern, Constants.ci, DateTimeStyles.None);
                         dateObj = DateTime.SpecifyKind(dateObj, DateTimeKind.Utc);
                         string utcDate = dateObj.ToString(Constants.datePattern, Constants.ci);
 

@@ -55,4 +55,60 @@ namespace ISessionMetrics
 
         public FolderDetail TempFolder { get; set; } = new FolderDetail();
     }
+
+    /// <summary>
+    /// The session and its user, as the registry holds them when the desktop is ready.
+    /// </summary>
+    public class LogonSessionDetails
+    {
+        public uint sessionNumber { get; set; }
+
+        public string sessionId { get; set; }
+
+        public string userName { get; set; }
+
+        public string userSid { get; set; }
+    }
+
+    public static class ProfileLoadMetricsUtils
+    {
+        /// <summary>
+        /// Reads the session's key and user from HKLM; null when the session has no key.
+        /// </summary>
+        public static LogonSessionDetails FindSessionDetails(uint sessionNumber)
+        {
+            RegistryView regView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView))
+            using (RegistryKey sessionKey = baseKey.OpenSubKey(Constants.sessionsKeyName + @"\" + sessionNumber))
+            {
+                if (sessionKey == null)
+                {
+                    Cdf.Trace.TraceMsg("ISessionMetrics: No registry key for session number {0}", sessionNumber);
+                    return null;
+                }
+                string userName = (string)sessionKey.GetValue("UserName");
+                string userNameWithDomain = (string)sessionKey.GetValue("Domain") + @"\" + userName;
+                return new LogonSessionDetails
+                {
+                    sessionNumber = sessionNumber,
+                    // Upper-cased, as the logoff and disconnect handler looks it up.
+                    sessionId = ((string)sessionKey.GetValue("SessionKey")).ToUpper(),
+                    userName = userName,
+                    userSid = ((SecurityIdentifier)new NTAccount(userNameWithDomain).Translate(typeof(SecurityIdentifier))).ToString()
+                };
+            }
+        }
+
+        /// <summary>
+        /// The user's profile folder from the profile list; null when the user has none.
+        /// </summary>
+        public static string GetUserProfilePath(string userSid)
+        {
+            using (RegistryKey profileKey = Registry.LocalMachine.OpenSubKey(Constants.userProfilePathKey + @"\" + userSid))
+            {
+                string profilePath = (string)profileKey?.GetValue("ProfileImagePath");
+                return profilePath == null ? null : Environment.ExpandEnvironmentVariables(profilePath);
+            }
+        }
+    }
 }

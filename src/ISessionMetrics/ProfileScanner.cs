@@ -75,7 +75,7 @@ namespace ISessionMetrics
 
                 // Find if folder inside the temp folder, for tracking temp stats
                 bool isFolderInsideTemp = (string.Compare(folderPath, tempFolderPath, true) == 0) ||
-                                          (folderPath.StartsWith(tempFolderPath + @"\", true, null));
+                                          (folderPath.StartsWith(tempFolderPath + Path.DirectorySeparatorChar, true, null));
                 try
                 {
 
