@@ -21,6 +21,7 @@ namespace ISessionMetrics.Tests
 
         public readonly string Root = Path.Combine(Path.GetTempPath(), "ISessionMetrics.Tests." + Guid.NewGuid().ToString("N"));
         private readonly StringWriter trace = new StringWriter();
+        private readonly TextWriter traceWriter;
         private int eventFiles;
 
         public Agent()
@@ -29,22 +30,33 @@ namespace ISessionMetrics.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Root, "events"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Registry.LocalMachine.CreateSubKey(Constants.FEATURE_TOGGLE_REGISTRY).Close();
-            ProfileFolder = Directory.CreateDirectory(Path.Combine(Root, "profile")).FullName;
-            File.WriteAllBytes(Path.Combine(ProfileFolder, "ntuser.dat"), new byte[300]);
-            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(ProfileFolder, "Documents")).FullName, "a.txt"), new byte[45]);
+            string profileFolder = Directory.CreateDirectory(Path.Combine(Root, "profile")).FullName;
+            File.WriteAllBytes(Path.Combine(profileFolder, "ntuser.dat"), new byte[300]);
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(profileFolder, "Documents")).FullName, "a.txt"), new byte[45]);
             using (RegistryKey profile = Registry.LocalMachine.CreateSubKey(Constants.userProfilePathKey + @"\" + UserSid))
             {
-                profile.SetValue("ProfileImagePath", ProfileFolder);
+                profile.SetValue("ProfileImagePath", profileFolder);
             }
-            Console.SetError(TextWriter.Synchronized(trace));
+            traceWriter = TextWriter.Synchronized(trace);
+            Console.SetError(traceWriter);
             MethodInfo main = typeof(MetricCollector).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true }.Start();
             WaitFor(() => Trace.Contains("ISessionMetrics: Sucessfully started event log watcher."));
         }
 
-        public string ProfileFolder { get; }
-
-        public string Trace => trace.ToString();
+        /// <summary>
+        /// Read under the lock that the synchronized writer takes, as the agent's threads write on.
+        /// </summary>
+        public string Trace
+        {
+            get
+            {
+                lock (traceWriter)
+                {
+                    return trace.ToString();
+                }
+            }
+        }
 
         /// <summary>
         /// Reads the log again while Mono is still writing an entry to it.
