@@ -32,9 +32,12 @@ namespace System.Diagnostics.Eventing.Reader
         internal string Query { get; }
     }
 
-    public class EventLogReadingException : Exception
+    /// <summary>
+    /// What Windows throws when a log that a query names does not exist.
+    /// </summary>
+    public class EventLogNotFoundException : Exception
     {
-        public EventLogReadingException(string message) : base(message)
+        public EventLogNotFoundException(string message) : base(message)
         {
         }
     }
@@ -88,8 +91,9 @@ namespace System.Diagnostics.Eventing.Reader
         }
 
         /// <summary>
-        /// One value a path: the bytes of a Binary element, the text of a named Data field, every Data
-        /// text of a bare Data path, or null when nothing matches.
+        /// One value a path, as Windows renders it: the bytes of a Binary element, the text of a path
+        /// that matches one node, an array of texts for a path that matches several, or null when
+        /// nothing matches.
         /// </summary>
         public IList<object> GetPropertyValues(EventLogPropertySelector propertySelector)
         {
@@ -108,7 +112,7 @@ namespace System.Diagnostics.Eventing.Reader
                 string hex = texts[0].Trim();
                 return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
             }
-            return path.EndsWith("]") ? texts[0] : (object)texts;
+            return texts.Length == 1 ? texts[0] : (object)texts;
         }
     }
 
@@ -153,7 +157,7 @@ namespace System.Diagnostics.Eventing.Reader
                     string folder = type.StartsWith("local:") ? Path.Combine(type.Substring("local:".Length), eventQuery.Path) : null;
                     if (folder == null || !Directory.Exists(folder))
                     {
-                        throw new EventLogReadingException("The " + eventQuery.Path + " log cannot be read: no folder " + (folder ?? "set by MONO_EVENTLOG_TYPE=local:<root>"));
+                        throw new EventLogNotFoundException("The " + eventQuery.Path + " log cannot be read: no folder " + (folder ?? "set by MONO_EVENTLOG_TYPE=local:<root>"));
                     }
                     seen.UnionWith(Directory.GetFiles(folder, "*.xml"));
                     XPathExpression query = XPathExpression.Compile("boolean(" + eventQuery.Query + ")");

@@ -117,12 +117,12 @@ namespace ISessionMetrics.Tests
                 "<EventData><Binary>" + BitConverter.ToString(BitConverter.GetBytes(sessionNumber)).Replace("-", "") + "</Binary></EventData></Event>");
         }
 
-        public void SessionEnded(int eventId, string sessionKey)
+        public void SessionEnded(int eventId, params string[] data)
         {
             string desktopService = Constants.cdsHeader.Split('\'')[1];
             Drop(Constants.applicationEventLog,
                 "<Event><System><Provider Name='" + desktopService + "'/><EventID>" + eventId + "</EventID></System>" +
-                "<EventData><Data>" + sessionKey + "</Data></EventData></Event>");
+                "<EventData><Data>" + string.Join("</Data><Data>", data) + "</Data></EventData></Event>");
         }
 
         /// <summary>

@@ -25,6 +25,21 @@ namespace ISessionMetrics.Tests
         }
 
         [Fact]
+        public void Start_ReturnsFalseWhenTheLogCannotBeRead()
+        {
+            string eventLogType = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + System.IO.Path.Combine(agent.Root, "no-security-log"));
+            try
+            {
+                Assert.False(MetricCollector.subscribe());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", eventLogType);
+            }
+        }
+
+        [Fact]
         public void FeatureToggle_DisabledIgnoresDesktopReadyUntilEnabledAgain()
         {
             string sessionKey = Agent.AddSession(3).ToUpper();
@@ -98,7 +113,7 @@ namespace ISessionMetrics.Tests
             Agent.WaitFor(() => ProfileLoadData.GetInstance(disconnected.ToUpper()) != null);
 
             agent.SessionEnded(Constants.logoffEventID, loggedOff);
-            agent.SessionEnded(Constants.disconnectEventID, disconnected);
+            agent.SessionEnded(Constants.disconnectEventID, disconnected, "2", "rdp");
             Agent.WaitFor(() => ProfileLoadData.GetInstance(disconnected.ToUpper()) == null);
             Assert.Null(ProfileLoadData.GetInstance(loggedOff.ToUpper()));
         }

@@ -44,6 +44,8 @@ namespace ISessionMetrics.Tests
             Assert.Equal(0ul, statistics.LargeFolderCount);
             Assert.Equal(2, statistics.TempFolder.NumberOfFiles);
             Assert.Equal(12, statistics.TempFolder.Size);
+            Assert.Equal(4ul, statistics.TotalFolderCount);
+            Assert.Equal(1, statistics.TempFolder.NumberOfFolders);
         }
 
         [Fact]

@@ -132,7 +132,7 @@ namespace ISessionMetrics
                 watcher.Enabled = true;
                 return true;
             }
-            catch (EventLogReadingException ex)
+            catch (Exception ex)
             {
                 Cdf.Trace.TraceMsg("ISessionMetrics: Error reading the log: {0}", ex.Message);
                 return false;
@@ -154,7 +154,7 @@ namespace ISessionMetrics
                 watcher.Enabled = true;
                 return true;
             }
-            catch (EventLogReadingException ex)
+            catch (Exception ex)
             {
                 Cdf.Trace.TraceMsg("ISessionMetrics: Error reading the logon, logoff and Disconnect event: {0}", ex.Message);
                 return false;
@@ -302,7 +302,9 @@ namespace ISessionMetrics
             var logPropEnum = new string[] { "Event/EventData/Data" };
             var selector = new EventLogPropertySelector(logPropEnum);
             var logEventProps = logRecord.GetPropertyValues(selector);
-            var sessionIdInfo = logEventProps[0] as string[];
+            selector.Dispose();
+            // A single data string comes as a string, several as an array.
+            var sessionIdInfo = logEventProps[0] as string[] ?? new string[] { (string)logEventProps[0] };
             // Accepts one or three data strings and always takes the first as the session id.
             if (sessionIdInfo.Length != 3 && sessionIdInfo.Length != 1)
             {
@@ -333,6 +335,7 @@ namespace ISessionMetrics
                     if (logEventProps == null)
                     {
                         Cdf.Trace.TraceMsg("LogEventProps is null, Could not extract required properties from log. Returning from Event Handler");
+                        arg.EventRecord.Dispose();
                         return;
                     }
                     var processName = logEventProps[4].ToString();
@@ -364,6 +367,7 @@ namespace ISessionMetrics
                             catch (Exception e)
                             {
                                 Cdf.Trace.TraceMsg("ISessionMetrics: Failed to lookup SID for user {0}, error\n{1}", userNameWithDomain,e);
+                                arg.EventRecord.Dispose();
                                 return;
                             }
                             eventID = Constants.userinitEventID;

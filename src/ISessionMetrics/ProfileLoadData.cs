@@ -19,6 +19,10 @@ namespace ISessionMetrics
         private static ConcurrentDictionary<string, ProfileLoadData> sessions = new ConcurrentDictionary<string, ProfileLoadData>();
         private static ConcurrentDictionary<string, DateTime> sessionsTime = new ConcurrentDictionary<string, DateTime>();
         /// <summary>
+        /// Shared by every call, so profile scans and adds run one at a time.
+        /// </summary>
+        private static Object syncObject = new Object();
+        /// <summary>
         /// Hourly sweep that drops entries older than 60 minutes, even when no logoff or disconnect
         /// arrives.
         /// </summary>
@@ -63,9 +67,6 @@ namespace ISessionMetrics
         {
             Cdf.Trace.TraceEntryExit(
                 $"ISessionMetrics: GetProfileFolders called in ProfileLoadData");
-
-            // Initialize sync object
-            Object syncObject = new Object();
 
             // Lock sync object
             lock (syncObject)
@@ -116,6 +117,7 @@ namespace ISessionMetrics
                         5001,
                         0,
                         Encoding.Convert(Encoding.UTF8, Encoding.Unicode, Encoding.UTF8.GetBytes(output)));
+                    eventLog.Dispose();
                 }
                 catch (System.Exception e)
                 {

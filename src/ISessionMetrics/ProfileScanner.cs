@@ -87,6 +87,12 @@ namespace ISessionMetrics
                     foreach (var filePath in filePaths)
                     {
                         var fileInfo = new FileInfo(filePath);
+                        if (!fileInfo.Exists)
+                        {
+                            // Deleted since the folder was listed: skipped, so that the subfolders are
+                            // still scanned.
+                            continue;
+                        }
                         folderSize += fileInfo.Length;
 
                         // incrementing Large File Count
@@ -115,12 +121,12 @@ namespace ISessionMetrics
 
                     if (isFolderInsideTemp)
                     {
-                        profileFileStats.TempFolder.NumberOfFolders += subDirCount + 1;
+                        profileFileStats.TempFolder.NumberOfFolders += subDirCount;
                     }
 
-                    // Adds the subfolders plus the folder itself, so an empty profile root counts
-                    // as one folder.
-                    profileFileStats.TotalFolderCount += (UInt64)subDirCount + 1;
+                    // Adds the subfolders only, so each folder below the root is counted once, by its
+                    // parent.
+                    profileFileStats.TotalFolderCount += (UInt64)subDirCount;
 
                     // Add Large folders to top list
                     AddToTopList(topTenFoldersList, new FolderDetail() { Path = folderPath, Size = folderSize, NumberOfFiles = (int) folderFileCount, NumberOfFolders = subDirCount });
