@@ -96,7 +96,7 @@ namespace ISessionMetrics
                     sessions.TryAdd(details.sessionId, instance);
                     sessionsTime.TryAdd(details.sessionId, DateTime.Now);
 
-                    var eventLog = new EventLog("Application", ".", "Citrix Profile Management");
+                    var eventLog = new EventLog(Constants.applicationEventLog, ".", Constants.cpmEventLogSource);
                     string sessionId = details.sessionNumber.ToString();
 
                     string output = string.Empty;
