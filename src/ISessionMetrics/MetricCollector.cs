@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
-using System.Globalization;
 using System.Management;
 using System.Security.Principal;
 using System.Threading;
@@ -78,10 +77,9 @@ namespace ISessionMetrics
         {
             Cdf.Trace.TraceMsg("Received an event");
             RegistryView regView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            RegistryHive hive = RegistryHive.LocalMachine;
             try
             {
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, regView))
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView))
                 using (RegistryKey subKey = baseKey.OpenSubKey(Constants.FEATURE_TOGGLE_REGISTRY, true))
                 {
                     if (subKey != null)
@@ -375,14 +373,10 @@ namespace ISessionMetrics
 
                         // Get time
                         // System generation uses culture specific formatting and we intended to format it depending on OS (as is)
-                        var logTimeCreateObj = arg.EventRecord.TimeCreated;
                         // The time is converted to UTC and formatted once; this string is what
                         // gets written to the log.
-                        string logTimeCreate = logTimeCreateObj.Value.ToUniversalTime().ToString(Constants.datePattern, Constants.ci);
+                        string logTimeCreate = arg.EventRecord.TimeCreated.Value.ToUniversalTime().ToString(Constants.datePattern, Constants.ci);
                         Cdf.Trace.TraceMsg("ISessionMetrics: logTimeCreate is equal to {0}", logTimeCreate);
-                        DateTime dateObj = DateTime.ParseExact(logTimeCreate, Constants.datePattern, Constants.ci, DateTimeStyles.None);
-                        dateObj = DateTime.SpecifyKind(dateObj, DateTimeKind.Utc);
-                        string utcDate = dateObj.ToString(Constants.datePattern, Constants.ci);
 
                         // Write to event log
                         if (eventID != 0)
