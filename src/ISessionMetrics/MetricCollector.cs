@@ -333,7 +333,6 @@ namespace ISessionMetrics
                     if (logEventProps == null)
                     {
                         Cdf.Trace.TraceMsg("LogEventProps is null, Could not extract required properties from log. Returning from Event Handler");
-                        arg.EventRecord.Dispose();
                         return;
                     }
                     var processName = logEventProps[4].ToString();
@@ -365,7 +364,6 @@ namespace ISessionMetrics
                             catch (Exception e)
                             {
                                 Cdf.Trace.TraceMsg("ISessionMetrics: Failed to lookup SID for user {0}, error\n{1}", userNameWithDomain,e);
-                                arg.EventRecord.Dispose();
                                 return;
                             }
                             eventID = Constants.userinitEventID;
@@ -403,13 +401,13 @@ namespace ISessionMetrics
                     {
                         Cdf.Trace.TraceMsg("ISessionMetrics: Explorer.exe is launched by the SYSTEM and not relevant for RDS sessions");
                     }
-
-                    // Dispose to release the EventLogRecord and related resources
-                    arg.EventRecord.Dispose();
                 }
                 catch (Exception Ex)
                 {
                     Cdf.Trace.TraceMsg("Exception while retrieving the log properties: {0}", Ex.Message);
+                }
+                finally
+                {
                     // Dispose to release the EventLogRecord and related resources
                     arg.EventRecord.Dispose();
                 }
